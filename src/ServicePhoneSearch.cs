@@ -227,6 +227,7 @@ namespace mellaNex
                 {
                     System.IO.Stream receiveStream = response.GetResponseStream();
                     string responseString = new System.IO.StreamReader(receiveStream).ReadToEnd();
+                    response.Close();
                     myOutputFile.WriteLine("CallInterface: " + responseString);
                     XmlDocument doc = new XmlDocument();
                     doc.LoadXml(responseString);
