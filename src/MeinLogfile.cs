@@ -8,7 +8,7 @@ namespace mellaNex
     {
         public Boolean Logging;
         public string Dateiname;
-        public int MaxSize;
+        public long MaxSize;
         public int MaxBackups;
 
 

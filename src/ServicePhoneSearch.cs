@@ -38,8 +38,14 @@ namespace mellaNex
                     myErrNo = -1;
                     myErrText = "LeseXmlDatei: " + tempSoapResult;
                     myOutputFile.WriteLine("Phonesearch POST" + myErrText);
+                    context.OutgoingResponse.StatusCode = HttpStatusCode.InternalServerError;
+                    myResponse errorResult = new myResponse
+                    {
+                        Url = tempSoapResult
+                    };
+                    return errorResult;
                 }
-                myOutputFile.MaxSize = Convert.ToInt32(myLogMaxSize) * 1048576;
+                myOutputFile.MaxSize = Convert.ToInt32(myLogMaxSize) * 1048576L;
                 myOutputFile.MaxBackups = Convert.ToInt32(myLogMaxBackups);
                 myOutputFile.Logging = boolLogging;
                 StreamReader reader = new StreamReader(streamdata);
@@ -97,6 +103,11 @@ namespace mellaNex
                 myOutputFile.WriteLine(tempSoapResult);
                 myOutputFile.WriteLine("-------------------------------------------------------------------------------");
                 myErrText = "CallInterface: " + tempSoapResult;
+                if (myErrNo != 0)
+                {
+                    context.OutgoingResponse.StatusCode = HttpStatusCode.BadGateway;
+                    myUrl = tempSoapResult;
+                }
                 myResponse myResult = new myResponse
                 {
                     Url = myUrl
@@ -215,7 +226,7 @@ namespace mellaNex
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(myInterfaceUrl);
-                byte[] content = Encoding.ASCII.GetBytes(Bodytext);
+                byte[] content = Encoding.UTF8.GetBytes(Bodytext);
                 request.ContentType = "text/xml; encoding='utf-8'";
                 request.ContentLength = content.Length;
                 request.Method = "POST";
@@ -310,6 +321,7 @@ namespace mellaNex
                     }
                     return "";
                 }
+                response.Close();
                 myErrNo = -1;
                 return "Interface returns code: " + response.StatusCode.ToString();
             }

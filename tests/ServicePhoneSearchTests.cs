@@ -62,5 +62,12 @@ namespace mellaNex.Tests
             Assert.Equal((HttpStatusCode.Unauthorized, "Authorization failed"), Sende("{\"app_id\": \"falsch\", \"phonenumber\": \"+49 30 1234567\"}"));
             Assert.Equal(HttpStatusCode.BadRequest, Sende("{\"phonenumber\": \"+49 30 1234567\"}").Item1);
         }
+
+        [Fact]
+        public void GetDataPost_MeldetFehlerDerSchnittstelle()
+        {
+            // Die Person zu +49 69 1111111 hat in records.xml weder KpGrp noch KpNo
+            Assert.Equal(HttpStatusCode.BadGateway, Sende("{\"app_id\": \"YOUR-APP-ID\", \"phonenumber\": \"+49 69 1111111\"}").Item1);
+        }
     }
 }
