@@ -321,9 +321,10 @@ namespace mellaNex
                     }
                     return "";
                 }
+                string myStatus = response.StatusCode.ToString();
                 response.Close();
                 myErrNo = -1;
-                return "Interface returns code: " + response.StatusCode.ToString();
+                return "Interface returns code: " + myStatus;
             }
             catch (Exception e)
             {
