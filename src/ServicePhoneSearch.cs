@@ -205,8 +205,7 @@ namespace mellaNex
                 myReturnString.Append("</query>");
                 myReturnString.AppendLine();
                 myReturnString.Append("</request>");
-                string XMLString = myReturnString.ToString();
-                return XMLString;
+                return myReturnString.ToString();
             }
             catch (Exception ex)
             {
